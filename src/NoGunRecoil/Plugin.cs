@@ -322,7 +322,7 @@ namespace FirstREPOPlugin
 
         internal void Unpatch()
         {
-            Harmony?.UnpatchSelf();
+            Harmony?.UnpatchAll(Harmony.Id);
         }
 
         private BepInEx.Configuration.ConfigEntry<KeyCode> chargeKey = null!;
