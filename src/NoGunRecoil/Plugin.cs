@@ -31,9 +31,9 @@ namespace NoGunRecoil
 
         private void Awake()
         {
-            // PatchAll applies every class in this assembly that carries a HarmonyPatch attribute.
+            // Only the classes of this plug-in's category: FirstREPOPlugin applies the others.
             harmony = new Harmony("devname.NoGunRecoil");
-            harmony.PatchAll();
+            harmony.PatchCategory(typeof(NoGunRecoilPlugin).Assembly, "NoGunRecoil");
 
             Logger.LogInfo("No Gun Recoil 1.0.0 loaded!");
         }
@@ -53,6 +53,7 @@ namespace NoGunRecoil
     }
 
     [HarmonyPatch(typeof(ItemGun), "Awake")]
+    [HarmonyPatchCategory("NoGunRecoil")]
     internal static class ItemGunAwakePatch
     {
         private static void Postfix(ItemGun __instance)
@@ -62,6 +63,7 @@ namespace NoGunRecoil
     }
 
     [HarmonyPatch(typeof(ItemGun), "Start")]
+    [HarmonyPatchCategory("NoGunRecoil")]
     internal static class ItemGunStartPatch
     {
         private static void Postfix(ItemGun __instance)
@@ -75,6 +77,7 @@ namespace NoGunRecoil
     /// changed after Start.
     /// </summary>
     [HarmonyPatch(typeof(ItemGun), "Update")]
+    [HarmonyPatchCategory("NoGunRecoil")]
     internal static class ItemGunUpdatePatch
     {
         private static void Postfix(ItemGun __instance)
@@ -315,9 +318,9 @@ namespace FirstREPOPlugin
         internal void Patch()
         {
             // An existing instance is reused, so calling Patch after Unpatch reapplies the patches
-            // under the same ID.
+            // under the same ID. The gun patches carry NoGunRecoil's category and are left to it.
             Harmony ??= new Harmony(Info.Metadata.GUID);
-            Harmony.PatchAll();
+            Harmony.PatchAllUncategorized(typeof(FirstREPOPlugin).Assembly);
         }
 
         internal void Unpatch()
