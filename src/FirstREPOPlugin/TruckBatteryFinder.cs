@@ -44,11 +44,13 @@ namespace FirstREPOPlugin
             attempts++;
 
             // FindObjectsOfTypeAll also returns assets and hidden objects; the scene.IsValid check
-            // keeps only objects that belong to a scene.
+            // keeps only objects that belong to a scene. The finder's own object, whose name holds
+            // "Truck", is left out.
             var gameObjects = Resources
                 .FindObjectsOfTypeAll<GameObject>()
                 .Where(x =>
                     x != null &&
+                    x != gameObject &&
                     x.scene.IsValid() &&
                     x.name.IndexOf("truck", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 .Take(30)
