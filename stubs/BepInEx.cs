@@ -114,14 +114,14 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         private T value;
-        internal ConfigEntry(ConfigDescription description) => Description = description;
-        public ConfigDescription Description { get; }
+        private readonly ConfigDescription description;
+        internal ConfigEntry(ConfigDescription description) => this.description = description;
 
         /// <summary>Held within the description's acceptable values.</summary>
         public T Value
         {
             get => value;
-            set => this.value = Description?.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
+            set => this.value = description?.AcceptableValues == null ? value : (T)description.AcceptableValues.Clamp(value);
         }
     }
 

@@ -25,13 +25,12 @@ public class ArenaRace : MonoBehaviour
 {
     public enum States { Idle, Countdown, RaceActive, Winner, EveryoneLoser }
 
-    public States currentState;
     public Dictionary<PlayerAvatar, ItemVehicle> playerVehicleMap = new();
 
     private void Start() => StartCoroutine(AssignVehiclesCoroutine());
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StateSetRPC(States state) => currentState = state;
+    public void StateSetRPC(States state) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator AssignVehiclesCoroutine()
