@@ -235,8 +235,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
-        public RuntimeInitializeLoadType loadType { get; }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 
     public struct Vector3
@@ -354,16 +353,6 @@ namespace UnityEngine
     /// <summary>Host side: what the engine does around the plug-ins' code.</summary>
     public static class EngineLoop
     {
-        /// <summary>Runs the [RuntimeInitializeOnLoadMethod(AfterSceneLoad)] methods.</summary>
-        public static void AfterSceneLoad(params Assembly[] assemblies)
-        {
-            var methods = assemblies.SelectMany(a => a.GetTypes())
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
-            foreach (var m in methods)
-                if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == RuntimeInitializeLoadType.AfterSceneLoad)
-                    m.Invoke(null, null);
-        }
-
         /// <summary>A new scene: every object not kept by DontDestroyOnLoad is gone.</summary>
         public static void LoadScene()
         {

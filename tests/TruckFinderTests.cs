@@ -1,17 +1,19 @@
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 public class TruckFinderTests
 {
-    /// <summary>As at a game start: no finder left from before, then the scene-load hook.</summary>
+    /// <summary>As at a game start: no finder left from before, then the one that the plug-in's Awake starts.</summary>
     private static void StartFinder()
     {
         Host.NewScene();
         foreach (var old in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == "TruckBatteryFinder_Auto"))
             Object.Destroy(old);
         Host.Frames(1);
-        EngineLoop.AfterSceneLoad(Host.Plugins.Select(p => p.GetType().Assembly).Distinct().ToArray());
+        var plugin = Host.Plugins.Single(p => p.Info.Metadata.GUID == "com.custom.virtualinventoryslots");
+        plugin.GetType().Assembly.GetType("FirstREPOPlugin.TruckBatteryFinder").GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
     }
 
     [Fact]

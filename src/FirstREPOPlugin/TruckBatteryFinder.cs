@@ -1,6 +1,8 @@
 /*
- * Logs scene objects whose names contain "truck", case-insensitively. Unity creates a persistent
- * object for it after the first scene loads, and its component polls every 2 s of unscaled time
+ * Logs scene objects whose names contain "truck", case-insensitively. Unity runs
+ * [RuntimeInitializeOnLoadMethod] only in the game's own assemblies, not in a DLL that the mod
+ * loader loads, so the Virtual Inventory Slots plug-in in this DLL calls Initialize from its Awake
+ * to create a persistent object for it. Its component polls every 2 s of unscaled time
  * for up to 15 tries. On the first try that finds a match, it logs up to 30 of those objects with
  * their hierarchy paths and component types, then removes itself.
  */
@@ -16,7 +18,7 @@ namespace FirstREPOPlugin
         private bool found;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
-        private static void Initialize()
+        internal static void Initialize()
         {
             var go = new GameObject("TruckBatteryFinder_Auto");
             DontDestroyOnLoad(go);

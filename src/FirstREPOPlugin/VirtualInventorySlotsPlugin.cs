@@ -44,6 +44,7 @@ namespace FirstREPOPlugin
             harmony = new Harmony("com.custom.virtualinventoryslots");
             harmony.PatchAll(typeof(VirtualInventorySlotsPlugin).Assembly);
             Logger.LogInfo("Virtual Inventory Slots 1.0.1 loaded.");
+            TruckBatteryFinder.Initialize();
         }
 
         private void Update()
