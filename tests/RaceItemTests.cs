@@ -73,6 +73,8 @@ public class RaceItemTests
         Boxes()[0].SendMessage("OnTriggerStay", wheel);
         Host.Frames(1);
         Assert.Equal(2, Boxes().Length);
+        var refused = Boxes()[0];
+        refused.SendMessage("OnTriggerStay", wheel);
 
         Host.Tap(KeyCode.E);
         Host.Frames(23);
@@ -82,6 +84,9 @@ public class RaceItemTests
         Host.Frames(5);
         Assert.Equal(24 * 18f * Host.Dt, body.velocity.z, 3);
         Assert.Equal(1, Host.Count(Host.TakeLog(), "[Info   :FirstREPOPlugin] [RaceItem] BOOST ENDED!"));
+        refused.SendMessage("OnTriggerStay", wheel);
+        Host.Frames(1);
+        Assert.Single(Boxes());
         race.StateSetRPC(ArenaRace.States.Countdown);
     }
 

@@ -687,18 +687,20 @@ namespace FirstREPOPlugin
             FirstREPOPlugin.Logger.LogInfo($"[RaceItem] Created {BoxesPerPiece} ground boxes at center of {piece.name}");
         }
 
-        internal static void Pickup(ItemVehicle vehicle, GameObject box)
+        internal static bool Pickup(ItemVehicle vehicle, GameObject box)
         {
-            // A vehicle that already holds an item or has a boost running is refused.
-            if (vehicle == null || box == null) return;
+            // A vehicle that already holds an item or has a boost running is refused, and the box
+            // stays for a later touch. Returns whether the box was handed out.
+            if (vehicle == null || box == null) return false;
             int id = vehicle.GetInstanceID();
-            if (HeldItems.Contains(id) || BoostTimers.ContainsKey(id)) return;
+            if (HeldItems.Contains(id) || BoostTimers.ContainsKey(id)) return false;
 
             HeldItems.Add(id);
             // The box leaves the list before Destroy, so Reset does not touch it again.
             Boxes.Remove(box);
             FirstREPOPlugin.Logger.LogInfo("[RaceItem] Item acquired by " + vehicle.name);
             UnityEngine.Object.Destroy(box);
+            return true;
         }
 
         /// <summary>
@@ -786,8 +788,8 @@ namespace FirstREPOPlugin
     internal sealed class RaceItemBoxTrigger : UnityEngine.MonoBehaviour
     {
         /// <summary>
-        /// Set before Pickup, so a box is handed out once even though OnTriggerStay fires on every
-        /// physics step.
+        /// Set when Pickup hands the box out, so it is handed out once even though OnTriggerStay
+        /// fires on every physics step.
         /// </summary>
         private bool collected;
 
@@ -800,8 +802,7 @@ namespace FirstREPOPlugin
             // created.
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
 
-            collected = true;
-            RaceItemSystem.Pickup(vehicle, gameObject);
+            collected = RaceItemSystem.Pickup(vehicle, gameObject);
         }
     }
 }
