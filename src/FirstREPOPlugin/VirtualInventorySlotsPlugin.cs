@@ -59,7 +59,7 @@ namespace FirstREPOPlugin
             {
                 // Alpha number key codes are consecutive, so slot 0 maps to key 4 and slot 5 to
                 // key 9.
-                KeyCode key = (KeyCode)((int)KeyCode.Alpha4 + i);
+                KeyCode key = KeyCode.Alpha4 + i;
                 if (Input.GetKeyDown(key))
                 {
                     HandleSlotKey(i);

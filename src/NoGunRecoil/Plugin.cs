@@ -328,9 +328,9 @@ namespace FirstREPOPlugin
             Harmony?.UnpatchAll(Harmony.Id);
         }
 
-        private BepInEx.Configuration.ConfigEntry<KeyCode> chargeKey = null!;
-        private BepInEx.Configuration.ConfigEntry<float> chargePerSecond = null!;
-        private BepInEx.Configuration.ConfigEntry<bool> consumeTruckBattery = null!;
+        private ConfigEntry<KeyCode> chargeKey = null!;
+        private ConfigEntry<float> chargePerSecond = null!;
+        private ConfigEntry<bool> consumeTruckBattery = null!;
 
         // ============================================================
         // Manual Battery Charge Logic
@@ -780,12 +780,12 @@ namespace FirstREPOPlugin
             // applied on the next frame.
             RaceItemSystem.UpdateBoost(__instance);
 
-            if (UnityEngine.Input.GetKeyDown(RaceItemSystem.UseItemKey))
+            if (Input.GetKeyDown(RaceItemSystem.UseItemKey))
                 RaceItemSystem.Use(__instance);
         }
     }
 
-    internal sealed class RaceItemBoxTrigger : UnityEngine.MonoBehaviour
+    internal sealed class RaceItemBoxTrigger : MonoBehaviour
     {
         /// <summary>
         /// Set when Pickup hands the box out, so it is handed out once even though OnTriggerStay
