@@ -649,7 +649,7 @@ namespace FirstREPOPlugin
             if (!TryGetPieceBounds(piece, out Bounds b)) return;
 
             CreatedPieces.Add(id);
-            float safeZ = b.center.z;
+            float centerZ = b.center.z;
             // Adding 0.4, half the 0.8 box size, puts the cube's bottom face on the lowest point
             // of the bounds.
             float boxY = b.min.y + 0.4f;
@@ -663,7 +663,7 @@ namespace FirstREPOPlugin
                 GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 box.name = "FirstREPO_ItemBox";
                 box.transform.SetParent(piece.transform, false);
-                box.transform.localPosition = new Vector3(boxX[i], boxY, safeZ);
+                box.transform.localPosition = new Vector3(boxX[i], boxY, centerZ);
                 box.transform.localScale = Vector3.one * BoxSize;
 
                 BoxCollider col = box.GetComponent<BoxCollider>();
